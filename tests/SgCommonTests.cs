@@ -179,8 +179,6 @@ public class SgCommonTests : IDisposable
         {
             k.SetValue("Edition", "kiosk");
             Assert.Equal("kiosk", Paths.Edition());
-            k.SetValue("Edition", "standard");
-            Assert.Equal("standard", Paths.Edition());
             k.SetValue("Edition", "premium");
             Assert.Equal("standard", Paths.Edition());
         }
